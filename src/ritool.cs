@@ -3,6 +3,8 @@
 #define SCRIPT
 
 using System;
+using System.Collections.ObjectModel;
+using System.IO;
 using System.Xml;
 using System.Data.OleDb;
 using System.Windows.Forms;
@@ -106,6 +108,67 @@ namespace ritool
 
 		static string lastfriendlyname = "";
 		static string lastcolumnname = "";
+
+		static Database db = null;
+		static DataSourceView view = null;
+		static OleDbConnection connection = null;
+		static Collection<MerchandiseLevel> MerchandiseLevels = null;
+
+		static void CreateWait()
+		{
+			wait = new Wait();
+			wait.HandleCreated += delegate { ((AutoResetEvent)waitHandles[0]).Set(); };
+			Application.Run(wait);
+		}
+
+		[STAThread]
+		static int Main(string[] args)
+		{
+			arguments = args.Length > 0;
+			server_name = arguments ? args[0] : settings.Server;
+			db_name = arguments ? args[1] : settings.Database;
+			thread = new Thread(new DelegateCreateWait(CreateWait).Invoke);
+			thread.Start();
+			WaitHandle.WaitAny(waitHandles);
+			try
+			{
+				wait.Message("Connecting to " + server_name);
+				server.Connect(server_name);
+				db = server.Databases.GetByName(db_name);
+#if MERCHANDISELEVEL
+				wait.Message("Loading merchandise levels");
+				if (!(arguments ? LoadMerchandiseLevels() : LoadMerchandiseLevelsEdit()))
+					return result;
+#endif
+				UpdateDataSourceView();
+				if (File.Exists(xmlfile))
+				{
+					xmldoc = new XmlDocument();
+					xmldoc.Load(xmlfile);
+					foreach (XmlElement table in xmldoc.DocumentElement.SelectNodes("table"))
+					{
+						wait.Message("Updating " + table.GetAttribute("name"));
+						UpdateDataTable(table.GetAttribute("name"), table.InnerText);
+					}
+				}
+				wait.Message("Updating partitions");
+				UpdatePartitions(args.Length > 2 && args[2] == "reset");
+				db.Update();
+			}
+			catch (Exception e)
+			{
+				result = 1;
+				if (arguments)
+					Console.Error.WriteLine(e.Message);
+				else
+					MessageBox.Show(e.Message, "ritool");
+			}
+			finally
+			{
+				wait.Invoke(new MethodInvoker(wait.Close));
+			}
+			return result;
+		}
 
 	}
 
