@@ -67,7 +67,7 @@ namespace Microsoft.AnalysisServices
 			{
 				Database db;
 				using (Stream stream = File.OpenRead(file))
-					db = (Database)new XmlSerializer(typeof(Database)).Deserialize(stream);
+					db = (Database)Database.serializer.Deserialize(stream);
 				db.file = file;
 				foreach (DataSourceView dsv in db.DataSourceViews)
 					dsv.database = db;
@@ -81,12 +81,13 @@ namespace Microsoft.AnalysisServices
 		public NamedComponentCollection<DataSource> DataSources = new NamedComponentCollection<DataSource>();
 		public NamedComponentCollection<DataSourceView> DataSourceViews = new NamedComponentCollection<DataSourceView>();
 		public NamedComponentCollection<Cube> Cubes = new NamedComponentCollection<Cube>();
+		internal static readonly XmlSerializer serializer = new XmlSerializer(typeof(Database));
 		internal string file;
 
 		public void Update()
 		{
 			using (Stream stream = File.Create(file))
-				new XmlSerializer(typeof(Database)).Serialize(stream, this);
+				serializer.Serialize(stream, this);
 		}
 	}
 

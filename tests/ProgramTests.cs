@@ -71,11 +71,12 @@ namespace ritool.Tests
 		}
 
 		// Sets ritool's db to the folder's database, its source pointed at the folder's nav.db.
-		static void Open(string dir)
+		static Database Open(string dir)
 		{
 			Database db = Read(dir);
 			db.DataSources[0].ConnectionString = "Data Source=" + Path.Combine(dir, "nav.db");
 			Field("db").SetValue(null, db);
+			return db;
 		}
 
 		static FieldInfo Field(string name)
@@ -243,15 +244,15 @@ namespace ritool.Tests
 		public void UpdateDataTableReplacesOnlyChangedQueries()
 		{
 			string dir = Example();
-			Open(dir);
+			DataTableCollection tables = Open(dir).DataSourceViews[0].Schema.Tables;
 			string query = "select [No_], [Name] from [All$Store]";
 			Assert.True((bool)Call("UpdateDataTable", "Stores", query));
-			DataTable stores = ((Database)Field("db").GetValue(null)).DataSourceViews[0].Schema.Tables["Stores"];
+			DataTable stores = tables["Stores"];
 			Assert.False((bool)Call("UpdateDataTable", "Stores", query));
-			Assert.Same(stores, ((Database)Field("db").GetValue(null)).DataSourceViews[0].Schema.Tables["Stores"]);
+			Assert.Same(stores, tables["Stores"]);
 			Assert.True((bool)Call("UpdateDataTable", "Stores", "select [No_], [City] from [All$Store]"));
 			Assert.True((bool)Call("UpdateDataTable", "dim Sales Attributes", "select [Sales Key] from [dim Sales Attributes]"));
-			DataTableCollection tables = Read(dir).DataSourceViews[0].Schema.Tables;
+			tables = Read(dir).DataSourceViews[0].Schema.Tables;
 			Assert.Equal(new[] { "No_", "City" }, Columns(tables["Stores"]));
 			Assert.False(tables.Contains("dbo_dim Sales Attributes"));
 			Assert.Equal(new[] { "Sales Key" }, Columns(tables["dim Sales Attributes"]));
