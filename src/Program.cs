@@ -87,7 +87,7 @@ namespace ritool {
             var dsv = db.DataSourceViews[0];
             foreach (DataTable dt in dsv.Schema.Tables) {
                 if (dt.ExtendedProperties.Contains("FriendlyName") || dt.TableName.Equals(tablename, StringComparison.CurrentCultureIgnoreCase)) {
-                    if (((string)dt.ExtendedProperties["FriendlyName"]).Equals(tablename, StringComparison.CurrentCultureIgnoreCase)
+                    if (string.Equals((string)dt.ExtendedProperties["FriendlyName"], tablename, StringComparison.CurrentCultureIgnoreCase)
                             || dt.TableName.Equals(tablename, StringComparison.CurrentCultureIgnoreCase)) {
                         if ((string)dt.ExtendedProperties["QueryDefinition"] == query) {
                             return false;
@@ -118,6 +118,7 @@ namespace ritool {
             // FillSchema then adds the columns into dt2 instead of creating a separate table.
             da.TableMappings.Add("Table", tablename);
             da.FillSchema(dsv.Schema, SchemaType.Mapped);
+            conn.Close();
             dt2.AcceptChanges();
             dsv.Update();
             return true;
@@ -166,30 +167,31 @@ namespace ritool {
                 del.AcceptChanges();
             }
             name = "dim Item Attributes";
-            // Unlike the other tables, this one is not checked with Contains before use.
-            del = view.Schema.Tables["dbo_" + name];
-            while (true) {
-                foreach (DataColumn column in del.Columns) {
-                    delete = true;
-                    for (int i = 0; i < del.PrimaryKey.Length; i++) {
-                        if (del.PrimaryKey[i].ColumnName == column.ColumnName) {
-                            delete = false;
-                            break;
+            if (view.Schema.Tables.Contains("dbo_" + name)) {
+                del = view.Schema.Tables["dbo_" + name];
+                while (true) {
+                    foreach (DataColumn column in del.Columns) {
+                        delete = true;
+                        for (int i = 0; i < del.PrimaryKey.Length; i++) {
+                            if (del.PrimaryKey[i].ColumnName == column.ColumnName) {
+                                delete = false;
+                                break;
+                            }
+                        }
+                        if (delete) {
+                            del.Columns.Remove(column);
+                            goto repeat;
                         }
                     }
-                    if (delete) {
-                        del.Columns.Remove(column);
-                        goto repeat;
-                    }
+                    break;
+                    repeat: ;
                 }
-                break;
-                repeat: ;
+                sql = "select * from [" + name + "]";
+                OleDbDataAdapter da3 = new OleDbDataAdapter(sql, connection);
+                da3.TableMappings.Add("Table", "dbo_" + name);
+                da3.FillSchema(view.Schema, SchemaType.Mapped);
+                del.AcceptChanges();
             }
-            sql = "select * from [" + name + "]";
-            OleDbDataAdapter da3 = new OleDbDataAdapter(sql, connection);
-            da3.TableMappings.Add("Table", "dbo_" + name);
-            da3.FillSchema(view.Schema, SchemaType.Mapped);
-            del.AcceptChanges();
             name = "dim Artikel";
             if (view.Schema.Tables.Contains("dbo_" + name)) {
                 del = view.Schema.Tables["dbo_" + name];
@@ -274,8 +276,9 @@ namespace ritool {
         }
 
         private static bool LoadMerchandiseLevels() {
-            // The static connection is replaced and left open here. UpdateDataSourceView reads
-            // through the same field.
+            // The static connection is closed, replaced and left open here. UpdateDataSourceView
+            // reads through the same field.
+            connection?.Close();
             connection = new OleDbConnection();
             connection.ConnectionString = db.DataSourceViews[0].DataSource.ConnectionString;
             connection.Open();
@@ -290,6 +293,7 @@ namespace ritool {
                 records++;
                 MerchandiseLevels.Add(new MerchandiseLevel(dr["No_"], dr["Description"], dr["Size"]));
             }
+            dr.Close();
             // An empty result is reported by throwing, with a user-facing message, rather than by
             // returning false.
             if (records == 0) {
@@ -303,6 +307,7 @@ namespace ritool {
         /// link dialog. Returns false only when the dialog is cancelled.
         /// </summary>
         private static bool LoadMerchandiseLevelsEdit() {
+            connection?.Close();
             connection = new OleDbConnection();
             var dl = new DataLinksClass();
             var oConn = new ConnectionClass();
@@ -328,6 +333,7 @@ namespace ritool {
                 records++;
                 MerchandiseLevels.Add(new MerchandiseLevel(dr["No_"], dr["Description"], dr["Size"]));
             }
+            dr.Close();
             if (records == 0) {
                 throw new Exception("[All$RetMerchandise Level] is leeg !\nZorg ervoor dat deze gevuld is met de benodigde \"Merchandise Level\" gegevens vooraleer je verder kan.");
             }

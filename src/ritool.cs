@@ -21,6 +21,7 @@ namespace ritool
 			MeasureGroup mg;
 			Cube cube = db.Cubes.Find("Logistics");
 
+			connection?.Close();
 			connection = new OleDbConnection();
 			connection.ConnectionString = db.DataSourceViews[0].DataSource.ConnectionString;
 			connection.Open();
@@ -64,6 +65,7 @@ namespace ritool
 					}
 				}
 			}
+			reader.Close();
 		}
 
 		static string MapToID(string measureGroup)

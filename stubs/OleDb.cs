@@ -17,6 +17,11 @@ namespace System.Data.OleDb
 			connection.ConnectionString = "Data Source=" + builder["Data Source"];
 			connection.Open();
 		}
+
+		public void Close()
+		{
+			connection.Close();
+		}
 	}
 
 	public class OleDbCommand
@@ -47,6 +52,11 @@ namespace System.Data.OleDb
 		public bool Read()
 		{
 			return reader.Read();
+		}
+
+		public void Close()
+		{
+			reader.Close();
 		}
 
 		public object this[string name]

@@ -248,12 +248,15 @@ namespace ritool.Tests
 			string query = "select [No_], [Name] from [All$Store]";
 			Assert.True((bool)Call("UpdateDataTable", "Stores", query));
 			DataTable stores = tables["Stores"];
+			tables["dbo_dim Company Attributes"].ExtendedProperties.Remove("FriendlyName");
+			Assert.True((bool)Call("UpdateDataTable", "dbo_dim Company Attributes", "select [Company Key] from [dim Company Attributes]"));
 			Assert.False((bool)Call("UpdateDataTable", "Stores", query));
 			Assert.Same(stores, tables["Stores"]);
 			Assert.True((bool)Call("UpdateDataTable", "Stores", "select [No_], [City] from [All$Store]"));
 			Assert.True((bool)Call("UpdateDataTable", "dim Sales Attributes", "select [Sales Key] from [dim Sales Attributes]"));
 			tables = Read(dir).DataSourceViews[0].Schema.Tables;
 			Assert.Equal(new[] { "No_", "City" }, Columns(tables["Stores"]));
+			Assert.Equal(new[] { "Company Key" }, Columns(tables["dbo_dim Company Attributes"]));
 			Assert.False(tables.Contains("dbo_dim Sales Attributes"));
 			Assert.Equal(new[] { "Sales Key" }, Columns(tables["dim Sales Attributes"]));
 		}
