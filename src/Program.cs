@@ -57,7 +57,7 @@ namespace ritool {
             };
             // The DataItem uses the table's internal TableName, not the friendly name. Its OLE DB
             // type is derived from the column's CLR type.
-            return new DataItem(dt.TableName, columnName, (OleDbType)OleDbTypeConverter.GetRestrictedOleDbType(dtcol.DataType));
+            return new DataItem(dt.TableName, columnName, OleDbTypeConverter.GetRestrictedOleDbType(dtcol.DataType));
         }
         private static DataItem CreateDataItemString(DataSourceView dsv, string FriendlyName, string columnName) {
             lastfriendlyname = FriendlyName;
@@ -74,7 +74,7 @@ namespace ritool {
             }
             // The type is always String, whatever the column's own type is. Only the table and
             // column resolution is shared with CreateDataItem.
-            return new DataItem(dt.TableName, columnName, (OleDbType)OleDbTypeConverter.GetRestrictedOleDbType(Type.GetType("System.String")));
+            return new DataItem(dt.TableName, columnName, OleDbTypeConverter.GetRestrictedOleDbType(Type.GetType("System.String")));
 
         }
 
