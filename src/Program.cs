@@ -54,7 +54,7 @@ namespace ritool {
             if (dtcol == null) {
                 columnName = columnName.Replace("Pfs", "ACA");
                 dtcol = dt.Columns[columnName];
-            };
+            }
             // The DataItem uses the table's internal TableName, not the friendly name. Its OLE DB
             // type is derived from the column's CLR type.
             return new DataItem(dt.TableName, columnName, OleDbTypeConverter.GetRestrictedOleDbType(dtcol.DataType));

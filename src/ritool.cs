@@ -1,4 +1,4 @@
-		#define MERCHANDISELEVEL
+#define MERCHANDISELEVEL
 #define DESIGNERXMLA
 #define SCRIPT
 
